@@ -815,7 +815,7 @@ namespace evnerel
     /// passed on is always null, so Message on these exceptions is null. The class query's own
     /// result is ignored, and rc defaults to ok.
     /// </summary>
-    private static void handle_res(rescode r)
+    internal static void handle_res(rescode r)
     {
       rescodetype rc = rescodetype.ok;
       string msg = null;
@@ -1091,6 +1091,141 @@ namespace evnerel
         value.Length = val_len_value;
       }
       r = MSK_symnamtovalue(name_,value);
+    }
+  }
+
+  public sealed class Task : System.IDisposable
+  {
+    private IntPtr native_task;
+
+    private Progress progressCB;
+    private Response responseCB;
+    private Stream[] strmCB;
+
+    [DllImport("selrira_5_0")] private static extern rescode
+    MSK_maketask(IntPtr env,out IntPtr task);
+    [DllImport("selrira_5_0")] private static extern rescode
+    MSK_deletetask(ref IntPtr task);
+    [DllImport("selrira_5_0")] private static extern rescode
+    MSK_linkfunctotaskstream(IntPtr task,streamtype whichstream,
+		 IntPtr handle,Stream.StreamCallbackType func);
+    [DllImport("selrira_5_0")] private static extern int
+    MSK_unlinkfuncfromtaskstream(IntPtr task,streamtype whichstream);
+    [DllImport("selrira_5_0")] private static extern rescode
+    MSK_putcallbackfunc(IntPtr task,Progress.ProgressCallbackType func,IntPtr handle);
+    [DllImport("selrira_5_0")] private static extern rescode
+    MSK_optimize(IntPtr task);
+
+    public IntPtr Native { get { return native_task; } }
+
+    public Stream get_streamCB(streamtype which)
+    {
+      return strmCB[(int)which];
+    }
+
+    public void set_streamCB(streamtype which, Stream s)
+    {
+      int whichidx = (int)which;
+      if (strmCB[whichidx] != null)
+      {
+        MSK_unlinkfuncfromtaskstream(native_task,which);
+        strmCB[whichidx]._disconnect();
+        strmCB[whichidx] = null;
+      }
+      if (s != null)
+      {
+        strmCB[whichidx] = s;
+        strmCB[whichidx]._connect(this,which);
+        MSK_linkfunctotaskstream(native_task,which,strmCB[whichidx].Fixed,strmCB[whichidx].StreamCallbackFunc);
+      }
+    }
+
+    public Progress ProgressCB
+    {
+      get { return progressCB; }
+      set
+      {
+        if (progressCB != null)
+        {
+          MSK_putcallbackfunc(native_task,null,IntPtr.Zero);
+          progressCB._disconnect();
+          progressCB = null;
+        }
+        if (value != null)
+        {
+          progressCB = value;
+          progressCB._connect(this);
+          MSK_putcallbackfunc(native_task,progressCB.ProgressFunc,progressCB.Fixed);
+        }
+      }
+    }
+
+    public Response ResponseCB
+    {
+      get { return responseCB; }
+      set
+      {
+        if (responseCB != null)
+        {
+          responseCB.disconnect();
+          responseCB = null;
+        }
+        if (value != null)
+        {
+          responseCB = value;
+          responseCB.connect(this);
+        }
+      }
+    }
+
+    /// <summary>
+    /// A non-ok code goes first to the response callback, if one is set; what it returns is
+    /// classified as Env.handle_res does.
+    /// </summary>
+    private void handle_res(rescode r)
+    {
+      if (r != rescode.ok && responseCB != null)
+        r = responseCB.responseCB(r,null);
+      Env.handle_res(r);
+    }
+
+    public Task(Env env)
+    {
+      native_task = IntPtr.Zero;
+      rescode r = MSK_maketask(env.Native, out native_task);
+      handle_res(r);
+
+      strmCB = new Stream[4];
+
+      for (int i=0; i < 4; ++i)
+        strmCB[i] = null;
+
+      progressCB = null;
+      responseCB = null;
+    }
+
+    public void Dispose()
+    {
+      if (native_task != IntPtr.Zero)
+      {
+        ProgressCB = null;
+        ResponseCB = null;
+        set_streamCB(streamtype.log,null);
+        set_streamCB(streamtype.err,null);
+        set_streamCB(streamtype.msg,null);
+        set_streamCB(streamtype.wrn,null);
+        MSK_deletetask(ref native_task);
+      }
+    }
+
+    public void optimize (  )
+    {
+      System.Threading.Monitor.Enter(this);
+      rescode res = rescode.ok;
+      IntPtr task_ = this.Native;
+      res = MSK_optimize(task_);
+      handle_res(res);
+      System.Threading.Monitor.Exit(this);
     }
   }
 }

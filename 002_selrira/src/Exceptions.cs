@@ -1,3 +1,5 @@
+using evnerel;
+
 namespace selrira
 {
 	public class Error : Exception
