@@ -2,6 +2,16 @@ using System;
 using System.Text;
 using evnerel;
 
+// Prints each code of the run it is connected to.
+class PrintProgress : Progress
+{
+  public override int ProgressCB(callbackcode caller)
+  {
+    Console.WriteLine("progress: {0}", caller);
+    return 0;
+  }
+}
+
 static class Program
 {
   static void Main()
@@ -26,6 +36,13 @@ static class Program
       catch (evnerel.Error e)
       {
         Console.WriteLine("iparam.log has no symbolic values: {0}", e.Name);
+      }
+
+      using (var task = new Task(env))
+      {
+        task.set_streamCB(streamtype.log, new StreamPrinter("task: ", true));
+        task.ProgressCB = new PrintProgress();
+        task.optimize();
       }
     }
   }
