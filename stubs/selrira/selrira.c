@@ -121,12 +121,18 @@ static void logged_free(FILE *memlog, void *p, const char *what)
   free(p);
 }
 
+static struct stream *stream_at(struct stream *streams, int whichstream)
+{
+  return whichstream >= 0 && whichstream < NUM_STREAMS ? &streams[whichstream] : NULL;
+}
+
 static int link_stream(struct stream *streams, int whichstream, void *handle, streamfunc func)
 {
-  if (whichstream < 0 || whichstream >= NUM_STREAMS)
+  struct stream *s = stream_at(streams, whichstream);
+  if (!s)
     return MSK_RES_ERR_INVALID_STREAM;
-  streams[whichstream].func = func;
-  streams[whichstream].handle = handle;
+  s->func = func;
+  s->handle = handle;
   return MSK_RES_OK;
 }
 
@@ -214,10 +220,9 @@ int MSK_unlinkfuncfromenvstream(struct env *env, int whichstream)
 
 int MSK_linkfiletoenvstream(struct env *env, int whichstream, const char *filename, int append)
 {
-  struct stream *s;
-  if (whichstream < 0 || whichstream >= NUM_STREAMS)
+  struct stream *s = stream_at(env->streams, whichstream);
+  if (!s)
     return MSK_RES_ERR_INVALID_STREAM;
-  s = &env->streams[whichstream];
   if (s->file)
     fclose(s->file);
   s->file = NULL;
@@ -338,10 +343,12 @@ int MSK_echointro(struct env *env, int longver)
 
 static const struct symbol *find_symbol(const char *name)
 {
-  for (int i = 0; name && i < COUNT(rescodes); ++i)
+  if (!name)
+    return NULL;
+  for (int i = 0; i < COUNT(rescodes); ++i)
     if (strcmp(rescodes[i].name, name) == 0)
       return &rescodes[i];
-  for (int i = 0; name && i < COUNT(values); ++i)
+  for (int i = 0; i < COUNT(values); ++i)
     if (strcmp(values[i].name, name) == 0)
       return &values[i];
   return NULL;
