@@ -65,6 +65,9 @@ namespace tests
 
       env.linkfiletostream(streamtype.log, file, 0);
       env.echointro(0);
+      var e = Assert.Throws<evnerel.Error>(() => env.linkfiletostream(streamtype.msg, Path.Combine(file, "log"), 0));
+      Assert.Equal(rescode.err_file_open, e.Code);
+      Assert.True(Lock.free(env));
       env.Dispose();
       Assert.Single(File.ReadAllLines(file));
       File.Delete(file);
@@ -152,8 +155,8 @@ namespace tests
       Assert.Equal(Val.infinity, double.Parse(value.ToString(), System.Globalization.CultureInfo.InvariantCulture));
       Env.symnamtovalue("MSK_RES_TRM_USER_CALLBACK", value);
       Assert.Equal("4007", value.ToString());
-      Env.symnamtovalue("MSK_NO_SUCH_NAME", value);
-      Assert.Equal("", value.ToString());
+      var unknown = Assert.Throws<evnerel.Error>(() => Env.symnamtovalue("MSK_NO_SUCH_NAME", value));
+      Assert.Equal(rescode.err_in_argument, unknown.Code);
     }
 
     [Fact]
@@ -172,6 +175,7 @@ namespace tests
       Assert.Equal(rescode.err_in_argument, outside.Code);
       var novalue = Assert.Throws<evnerel.Error>(() => env.iparvaltosymnam(iparam.optimizer, 99, name));
       Assert.Equal(rescode.err_in_argument, novalue.Code);
+      Assert.True(Lock.free(env));
       env.Dispose();
     }
 

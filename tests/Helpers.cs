@@ -12,6 +12,23 @@ namespace tests
     public override void streamCB(string msg) { text.Append(msg); }
   }
 
+  // Tells whether another thread can take the lock on o now.
+  static class Lock
+  {
+    public static bool free(object o)
+    {
+      bool got = false;
+      var other = new System.Threading.Thread(() =>
+      {
+        got = System.Threading.Monitor.TryEnter(o);
+        if (got) System.Threading.Monitor.Exit(o);
+      });
+      other.Start();
+      other.Join();
+      return got;
+    }
+  }
+
   // Records the codes a run reports; answers 1 (stop) at the code stopAt, or throws there.
   class Recorder : Progress
   {

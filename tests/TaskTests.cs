@@ -58,6 +58,7 @@ namespace tests
       Assert.Equal(rescode.trm_user_callback, e.Code);
       Assert.Equal("MSK_RES_TRM_USER_CALLBACK", e.Name);
       Assert.Equal(new[] { callbackcode.begin_intpnt, callbackcode.intpnt }, progress.codes);
+      Assert.True(Lock.free(task));
       task.Dispose();
       env.Dispose();
     }

@@ -923,14 +923,18 @@ namespace evnerel
 
     public void echointro ( int longver )
     {
-      // Enter and Exit are not in try/finally, so if handle_res throws, the monitor on this Env
-      // stays held by the calling thread and other threads block on it.
       System.Threading.Monitor.Enter(this);
-      rescode res = rescode.ok;
-      IntPtr env_ = this.Native;
-      res = MSK_echointro(env_,longver);
-      handle_res(res);
-      System.Threading.Monitor.Exit(this);
+      try
+      {
+        rescode res = rescode.ok;
+        IntPtr env_ = this.Native;
+        res = MSK_echointro(env_,longver);
+        handle_res(res);
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit(this);
+      }
     }
 
     /// <summary>
@@ -959,11 +963,17 @@ namespace evnerel
     public void getsymbcondim ( out int num, out int maxlen )
     {
       System.Threading.Monitor.Enter(this);
-      rescode res = rescode.ok;
-      IntPtr env_ = this.Native;
-      res = MSK_getsymbcondim(env_,out num,out maxlen);
-      handle_res(res);
-      System.Threading.Monitor.Exit(this);
+      try
+      {
+        rescode res = rescode.ok;
+        IntPtr env_ = this.Native;
+        res = MSK_getsymbcondim(env_,out num,out maxlen);
+        handle_res(res);
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit(this);
+      }
     }
 
     public static void getversion ( out int major, out int minor, out int build, out int revision )
@@ -979,17 +989,23 @@ namespace evnerel
     public void iparvaltosymnam ( iparam whichparam, int whichvalue, StringBuilder symbolicname )
     {
       System.Threading.Monitor.Enter(this);
-      rescode res = rescode.ok;
-      IntPtr env_ = this.Native;
-      if (symbolicname != null)
+      try
       {
-        int val_len_symbolicname = Val.max_str_len;
+        rescode res = rescode.ok;
+        IntPtr env_ = this.Native;
+        if (symbolicname != null)
+        {
+          int val_len_symbolicname = Val.max_str_len;
+          handle_res(res);
+          symbolicname.Length = val_len_symbolicname;
+        }
+        res = MSK_iparvaltosymnam(env_,whichparam,whichvalue,symbolicname);
         handle_res(res);
-        symbolicname.Length = val_len_symbolicname;
       }
-      res = MSK_iparvaltosymnam(env_,whichparam,whichvalue,symbolicname);
-      handle_res(res);
-      System.Threading.Monitor.Exit(this);
+      finally
+      {
+        System.Threading.Monitor.Exit(this);
+      }
     }
 
     /// <summary>
@@ -998,37 +1014,55 @@ namespace evnerel
     public void linkfiletostream ( streamtype whichstream, string filename, int append )
     {
       System.Threading.Monitor.Enter(this);
-      rescode res = rescode.ok;
-      IntPtr env_ = this.Native;
-      byte[] filename_ = null;
-      if (filename != null)
-        filename_ = Utils.String_to_UTF8(filename);
-      res = MSK_linkfiletoenvstream(env_,whichstream,filename_,append);
-      handle_res(res);
-      System.Threading.Monitor.Exit(this);
+      try
+      {
+        rescode res = rescode.ok;
+        IntPtr env_ = this.Native;
+        byte[] filename_ = null;
+        if (filename != null)
+          filename_ = Utils.String_to_UTF8(filename);
+        res = MSK_linkfiletoenvstream(env_,whichstream,filename_,append);
+        handle_res(res);
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit(this);
+      }
     }
 
     public void init (  )
     {
       System.Threading.Monitor.Enter(this);
-      rescode res = rescode.ok;
-      IntPtr env_ = this.Native;
-      res = MSK_initenv(env_);
-      handle_res(res);
-      System.Threading.Monitor.Exit(this);
+      try
+      {
+        rescode res = rescode.ok;
+        IntPtr env_ = this.Native;
+        res = MSK_initenv(env_);
+        handle_res(res);
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit(this);
+      }
     }
 
     public void putdllpath ( string dllpath )
     {
       System.Threading.Monitor.Enter(this);
-      rescode res = rescode.ok;
-      IntPtr env_ = this.Native;
-      byte[] dllpath_ = null;
-      if (dllpath != null)
-        dllpath_ = Utils.String_to_UTF8(dllpath);
-      res = MSK_putdllpath(env_,dllpath_);
-      handle_res(res);
-      System.Threading.Monitor.Exit(this);
+      try
+      {
+        rescode res = rescode.ok;
+        IntPtr env_ = this.Native;
+        byte[] dllpath_ = null;
+        if (dllpath != null)
+          dllpath_ = Utils.String_to_UTF8(dllpath);
+        res = MSK_putdllpath(env_,dllpath_);
+        handle_res(res);
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit(this);
+      }
     }
 
     /// <summary>
@@ -1057,26 +1091,38 @@ namespace evnerel
     public void putkeepdlls ( int keepdlls )
     {
       System.Threading.Monitor.Enter(this);
-      rescode res = rescode.ok;
-      IntPtr env_ = this.Native;
-      res = MSK_putkeepdlls(env_,keepdlls);
-      handle_res(res);
-      System.Threading.Monitor.Exit(this);
+      try
+      {
+        rescode res = rescode.ok;
+        IntPtr env_ = this.Native;
+        res = MSK_putkeepdlls(env_,keepdlls);
+        handle_res(res);
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit(this);
+      }
     }
 
     public void putcpudefaults ( int cputype, int sizel1, int sizel2 )
     {
       System.Threading.Monitor.Enter(this);
-      rescode res = rescode.ok;
-      IntPtr env_ = this.Native;
-      res = MSK_putcpudefaults(env_,cputype,sizel1,sizel2);
-      handle_res(res);
-      System.Threading.Monitor.Exit(this);
+      try
+      {
+        rescode res = rescode.ok;
+        IntPtr env_ = this.Native;
+        res = MSK_putcpudefaults(env_,cputype,sizel1,sizel2);
+        handle_res(res);
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit(this);
+      }
     }
 
     /// <summary>
-    /// The result of MSK_symnamtovalue is not passed to handle_res, so failures here raise no
-    /// exception. value is padded to 1024 characters before the call.
+    /// The result of MSK_symnamtovalue goes to handle_res, so an unknown name raises an Error.
+    /// value is padded to 1024 characters before the call.
     /// </summary>
     public static void symnamtovalue ( string name, StringBuilder value )
     {
@@ -1091,6 +1137,7 @@ namespace evnerel
         value.Length = val_len_value;
       }
       r = MSK_symnamtovalue(name_,value);
+      handle_res(r);
     }
   }
 
@@ -1221,11 +1268,17 @@ namespace evnerel
     public void optimize (  )
     {
       System.Threading.Monitor.Enter(this);
-      rescode res = rescode.ok;
-      IntPtr task_ = this.Native;
-      res = MSK_optimize(task_);
-      handle_res(res);
-      System.Threading.Monitor.Exit(this);
+      try
+      {
+        rescode res = rescode.ok;
+        IntPtr task_ = this.Native;
+        res = MSK_optimize(task_);
+        handle_res(res);
+      }
+      finally
+      {
+        System.Threading.Monitor.Exit(this);
+      }
     }
   }
 }

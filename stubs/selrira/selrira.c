@@ -360,10 +360,10 @@ int MSK_symnamtovalue(const char *name, char *value)
   if (!s)
   {
     value[0] = '\0';
-    return 0;
+    return MSK_RES_ERR_IN_ARGUMENT;
   }
   sprintf(value, "%g", s->value);
-  return 1;
+  return MSK_RES_OK;
 }
 
 int MSK_getsymbcondim(struct env *env, int *num, int *maxlen)
