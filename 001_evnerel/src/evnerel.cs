@@ -1238,17 +1238,10 @@ namespace evnerel
 
     public Task(Env env)
     {
-      native_task = IntPtr.Zero;
       rescode r = MSK_maketask(env.Native, out native_task);
       handle_res(r);
 
       strmCB = new Stream[4];
-
-      for (int i=0; i < 4; ++i)
-        strmCB[i] = null;
-
-      progressCB = null;
-      responseCB = null;
     }
 
     public void Dispose()
