@@ -3,7 +3,7 @@
 # The tables of names and values are taken from the C# sources at build time.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
-src="$here/../../001_evnerel/src"
+src="$here/../../evnerel/src"
 gen=$(mktemp -d)
 trap 'rm -rf "$gen"' EXIT
 # enum members "    name = value," of one enum of enums.cs as X(NAME, value)
