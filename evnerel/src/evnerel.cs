@@ -714,7 +714,7 @@ namespace evnerel
     MSK_linkfunctoenvstream(IntPtr env,streamtype whichstream,
 		 IntPtr handle,Stream.StreamCallbackType func);
     [DllImport("selrira_5_0")] private static extern int
-    MSK_unlinkfuncfromenvstream(IntPtr task,streamtype whichstream);
+    MSK_unlinkfuncfromenvstream(IntPtr env,streamtype whichstream);
     [DllImport("selrira_5_0")] private static extern rescode
     MSK_putctrlcfunc(IntPtr env,CBreak.CBreakCallbackType ctrlcfunc,IntPtr handle);
 
@@ -724,8 +724,6 @@ namespace evnerel
     MSK_getresponseclass(rescode r,out rescodetype rc);
     [DllImport("selrira_5_0")] private static extern rescode 
     MSK_deleteenv(ref IntPtr env);
-    [DllImport("selrira_5_0")] private static extern rescode 
-    MSK_initenv(int env);
     [DllImport("selrira_5_0")] private static extern rescode 
     MSK_getbuildinfo([MarshalAs(UnmanagedType.LPStr)] StringBuilder buildstate,[MarshalAs(UnmanagedType.LPStr)] StringBuilder builddate,[MarshalAs(UnmanagedType.LPStr)] StringBuilder buildtool);
     [DllImport("selrira_5_0")] private static extern rescode 
