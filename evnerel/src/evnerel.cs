@@ -465,9 +465,9 @@ namespace evnerel
     {
       if (cb_obj_used)
       {
-        // The inner test repeats the outer one; the handle is freed at most once per fixself, and
-        // unfixself on an unconnected object does nothing.
-        if (cb_obj_used) cb_obj.Free();
+        // The handle is freed at most once per fixself; unfixself on an unconnected object does
+        // nothing.
+        cb_obj.Free();
         cb_obj_used = false;
       }
     }
