@@ -891,30 +891,17 @@ namespace evnerel
  
     /// <summary>
     /// Each non-null builder is first padded to Val.max_str_len (1024) characters, to give the
-    /// native side room to write. The handle_res(r) calls before the native call see ok and never
-    /// throw.
+    /// native side room to write.
     /// </summary>
     public static void getbuildinfo ( StringBuilder buildstate, StringBuilder builddate, StringBuilder buildtool )
     {
       rescode r = rescode.ok;
       if (buildstate != null)
-      {
-        int val_len_buildstate = Val.max_str_len;
-        handle_res(r);
-        buildstate.Length = val_len_buildstate;
-      }
+        buildstate.Length = Val.max_str_len;
       if (builddate != null)
-      {
-        int val_len_builddate = Val.max_str_len;
-        handle_res(r);
-        builddate.Length = val_len_builddate;
-      }
+        builddate.Length = Val.max_str_len;
       if (buildtool != null)
-      {
-        int val_len_buildtool = Val.max_str_len;
-        handle_res(r);
-        buildtool.Length = val_len_buildtool;
-      }
+        buildtool.Length = Val.max_str_len;
       r = MSK_getbuildinfo(buildstate,builddate,buildtool);
       handle_res(r);
     }
@@ -943,17 +930,9 @@ namespace evnerel
     {
       rescode r = rescode.ok;
       if (symname != null)
-      {
-        int val_len_symname = Val.max_str_len;
-        handle_res(r);
-        symname.Length = val_len_symname;
-      }
+        symname.Length = Val.max_str_len;
       if (str != null)
-      {
-        int val_len_str = Val.max_str_len;
-        handle_res(r);
-        str.Length = val_len_str;
-      }
+        str.Length = Val.max_str_len;
       r = MSK_getcodedisc(code,symname,str);
       handle_res(r);
     }
@@ -992,11 +971,7 @@ namespace evnerel
         rescode res = rescode.ok;
         IntPtr env_ = this.Native;
         if (symbolicname != null)
-        {
-          int val_len_symbolicname = Val.max_str_len;
-          handle_res(res);
-          symbolicname.Length = val_len_symbolicname;
-        }
+          symbolicname.Length = Val.max_str_len;
         res = MSK_iparvaltosymnam(env_,whichparam,whichvalue,symbolicname);
         handle_res(res);
       }
@@ -1129,11 +1104,7 @@ namespace evnerel
       if (name != null)
         name_ = Utils.String_to_UTF8(name);
       if (value != null)
-      {
-        int val_len_value = Val.max_str_len;
-        handle_res(r);
-        value.Length = val_len_value;
-      }
+        value.Length = Val.max_str_len;
       r = MSK_symnamtovalue(name_,value);
       handle_res(r);
     }
