@@ -423,9 +423,9 @@ namespace evnerel
       return "Callback object already connected to a different object.";
     }
     /// <summary>
-    /// Lines pinned to one target at a time; fixself throws CallbackConnectException if this object
-    /// already holds a GCHandle, so one instance cannot be connected to two streams or environments
-    /// at once.
+    /// A callback object is pinned to one target at a time; fixself throws CallbackConnectException
+    /// if this object already holds a GCHandle, so one instance cannot be connected to two streams
+    /// or environments at once.
     /// </summary>
     public override string Message
     {
